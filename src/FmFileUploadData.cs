@@ -84,8 +84,9 @@ namespace LorroMex.Web
             // size before sending, the write fails.
             request.ContentLength = GetNumBytesToTransfer();
 
-            // Basic credentials are sent up front as a header instead of waiting for a challenge.
-            NetworkCredential credential = request.Credentials.GetCredential(request.RequestUri, "Basic");
+            // Basic credentials, when there are any, are sent up front as a header instead of
+            // waiting for a challenge.
+            NetworkCredential credential = request.Credentials?.GetCredential(request.RequestUri, "Basic");
             if (credential != null)
             {
                 request.Headers["Authorization"] = FmHttpRequest.GetAuthorizationHeaderText(credential.UserName, credential.Password);
@@ -197,12 +198,12 @@ namespace LorroMex.Web
         private void AppendPostVar(StringBuilder sb, string key, string value)
         {
             sb.Append(header);
-            // AppendLine uses Environment.NewLine, which is CRLF on Windows as multipart requires.
-            sb.AppendLine(string.Format(@"Content-Disposition: form-data; name=""{0}""", key));
-            sb.AppendLine();
-            // The trailing newline ends the value part, and the next part's boundary follows
+            // Multipart requires CRLF on every platform, so it is written explicitly.
+            sb.Append(string.Format(@"Content-Disposition: form-data; name=""{0}""", key) + "\r\n");
+            sb.Append("\r\n");
+            // The trailing CRLF ends the value part, and the next part's boundary follows
             // directly after it.
-            sb.AppendLine(value);
+            sb.Append(value + "\r\n");
         }
 
         private byte[] StringToBytes(string inputString)

@@ -223,8 +223,9 @@ namespace LorroMex.Web
                     {
                         long contentLength = this.Response.ContentLength;
                         long bytesCopied = this.CopyStream(responseStream, stream2, blockSize, contentLength);
-                        // A ContentLength of 0 skips the length comparison.
-                        if ((contentLength != 0L) && (contentLength != bytesCopied))
+                        // A ContentLength of 0, or -1 when the length is unknown (a chunked answer),
+                        // skips the length comparison.
+                        if ((contentLength > 0L) && (contentLength != bytesCopied))
                         {
                             throw new Exception(string.Format("Übertragungsfehler bei der Datei '{0}':\nErwartete Bytes: {1}\nGelesene Bytes: {2}", new object[] { destFilePath, contentLength, bytesCopied }));
                         }

@@ -71,10 +71,19 @@ namespace LorroMex.Web.Tests
             string body = Encoding.UTF8.GetString(received.Body);
             Assert.Equal("multipart/form-data; boundary=1a2b3c4d5e6f7g8h", received.Headers["Content-Type"]);
             Assert.Equal("Basic bnV0emVyOmdlaGVpbQ==", received.Headers["Authorization"]);
-            Assert.Contains("name=\"k\"", body);
-            Assert.EndsWith("name=\"datei\"; filename=\"bericht.txt\"\r\nContent-Type: text/plain\r\n\r\n" + content + "\r\n--1a2b3c4d5e6f7g8h--\r\n", body);
+            Assert.Equal("--1a2b3c4d5e6f7g8h\r\nContent-Disposition: form-data; name=\"k\"\r\n\r\nv\r\n"
+                + "--1a2b3c4d5e6f7g8h\r\nContent-Disposition: form-data; name=\"datei\"; filename=\"bericht.txt\"\r\nContent-Type: text/plain\r\n\r\n"
+                + content + "\r\n--1a2b3c4d5e6f7g8h--\r\n", body);
             Assert.Equal(5, progress.Count);
             Assert.Equal(0, progress.Last());
+        }
+
+        [Fact]
+        public void UploadWithoutCredentialsSendsNoAuthorization()
+        {
+            new FmHttpRequest().CreateRequest(this.server.Url).PostData(this.Upload("inhalt", new Dictionary<string, string>())).CreateResponse();
+            Assert.EndsWith("inhalt\r\n--1a2b3c4d5e6f7g8h--\r\n", Encoding.UTF8.GetString(this.server.Requests[0].Body));
+            Assert.Null(this.server.Requests[0].Headers["Authorization"]);
         }
 
         [Fact]
@@ -94,6 +103,16 @@ namespace LorroMex.Web.Tests
             Assert.Equal(0, lastProgress);
             Assert.True(completed);
             Assert.Equal(new[] { "Datei vom Server enpfangen", "Dateiübertragung abgeschlossen" }, statuses);
+        }
+
+        [Fact]
+        public void ReadFileResponseTakesAnAnswerOfUnknownLength()
+        {
+            this.server.Body = Encoding.UTF8.GetBytes("bericht");
+            this.server.Chunked = true;
+            string path = Path.Combine(this.folder, "antwort.txt");
+            this.Send().ReadFileResponse(path);
+            Assert.Equal("bericht", File.ReadAllText(path));
         }
 
         [Fact]

@@ -38,6 +38,8 @@ namespace LorroMex.Web.Tests
 
         public byte[] Body { get; set; } = Array.Empty<byte>();
 
+        public bool Chunked { get; set; }
+
         public List<Received> Requests { get; } = new List<Received>();
 
         private void Serve()
@@ -59,7 +61,14 @@ namespace LorroMex.Web.Tests
                     {
                         response.Headers[header.Key] = header.Value;
                     }
-                    response.ContentLength64 = this.Body.Length;
+                    if (this.Chunked)
+                    {
+                        response.SendChunked = true;
+                    }
+                    else
+                    {
+                        response.ContentLength64 = this.Body.Length;
+                    }
                     response.OutputStream.Write(this.Body);
                     response.Close();
                 }
