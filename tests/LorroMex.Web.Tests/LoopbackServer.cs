@@ -40,6 +40,11 @@ namespace LorroMex.Web.Tests
 
         public bool Chunked { get; set; }
 
+        /// <summary>
+        /// Milliseconds to wait before each answer, for a slow server.
+        /// </summary>
+        public int Delay { get; set; }
+
         public List<Received> Requests { get; } = new List<Received>();
 
         private void Serve()
@@ -55,6 +60,7 @@ namespace LorroMex.Web.Tests
                     {
                         this.Requests.Add(new Received(context.Request.HttpMethod, context.Request.Url, context.Request.Headers, body.ToArray()));
                     }
+                    Thread.Sleep(this.Delay);
                     HttpListenerResponse response = context.Response;
                     response.StatusCode = this.Status;
                     foreach (var header in this.Headers)
