@@ -160,7 +160,8 @@ namespace LorroMex.Web
 
         private IEnumerable<byte[]> GetFileBytes()
         {
-            FileStream fileStream = new FileStream(this.uploadFilePath, FileMode.Open, System.IO.FileAccess.Read);
+            // Disposed also when the caller stops early or a write throws.
+            using FileStream fileStream = new FileStream(this.uploadFilePath, FileMode.Open, System.IO.FileAccess.Read);
             // For a file shorter than the buffer the array is sized to the file, so an empty file
             // gets a zero-length buffer.
             byte[] readBuffer = new byte[Math.Min(BufferLength, (int)fileStream.Length)];
@@ -181,10 +182,6 @@ namespace LorroMex.Web
                     yield return smallReadBuffer;
                 }
             }
-
-            // Only runs when the enumeration reaches the end, so a caller that stops early leaves
-            // the stream open.
-            fileStream.Dispose();
         }
 
         private void AppendPostVars(StringBuilder sb, Dictionary<string, string> parameters)

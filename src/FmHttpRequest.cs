@@ -161,6 +161,8 @@ namespace LorroMex.Web
 
         public FmHttpRequest CreateResponse()
         {
+            // A reused instance closes its previous response first.
+            this.Response?.Close();
             // GetResponse throws WebException for 4xx and 5xx statuses. With redirects off, 3xx
             // responses are returned here.
             this.Response = (HttpWebResponse)this.Request.GetResponse();
