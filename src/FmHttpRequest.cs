@@ -175,15 +175,15 @@ namespace LorroMex.Web
 
         public string ReadStringResponseSuppressException()
         {
-            string str = string.Empty;
+            string responseString = string.Empty;
             try
             {
-                str = this.ReadStringResponse();
+                responseString = this.ReadStringResponse();
             }
             catch
             {
             }
-            return str;
+            return responseString;
         }
 
         public string ReadStringResponse()
@@ -221,10 +221,10 @@ namespace LorroMex.Web
                 this.OnStatusChanged("Datei vom Server enpfangen", new object[0]);
                 using (Stream responseStream = this.Response.GetResponseStream())
                 {
-                    using (FileStream stream2 = File.Open(destFilePath, FileMode.Create, FileAccess.Write))
+                    using (FileStream fileStream = File.Open(destFilePath, FileMode.Create, FileAccess.Write))
                     {
                         long contentLength = this.Response.ContentLength;
-                        long bytesCopied = this.CopyStream(responseStream, stream2, blockSize, contentLength);
+                        long bytesCopied = this.CopyStream(responseStream, fileStream, blockSize, contentLength);
                         // A ContentLength of 0, or -1 when the length is unknown (a chunked answer),
                         // skips the length comparison.
                         if ((contentLength > 0L) && (contentLength != bytesCopied))
@@ -260,15 +260,15 @@ namespace LorroMex.Web
 
         private long CopyStream(Stream sourceStream, Stream destStream, int blockSize, long bytesToTransfer)
         {
-            int num2;
+            int bytesRead;
             byte[] buffer = new byte[blockSize];
             long bytesTransfered = 0L;
             // Canceled is checked before each read. The returned count lets the caller compare it
             // against ContentLength.
-            while (!this.Canceled && ((num2 = sourceStream.Read(buffer, 0, blockSize)) > 0))
+            while (!this.Canceled && ((bytesRead = sourceStream.Read(buffer, 0, blockSize)) > 0))
             {
-                bytesTransfered += num2;
-                destStream.Write(buffer, 0, num2);
+                bytesTransfered += bytesRead;
+                destStream.Write(buffer, 0, bytesRead);
                 if (!this.OnTransferProgressChanged(this, bytesToTransfer, bytesTransfered))
                 {
                     this.OnStatusChanged("Dateiübertragung wurde abgebrochen", new object[0]);
@@ -286,14 +286,14 @@ namespace LorroMex.Web
 
         public string GetHeader(string headerKey)
         {
-            string str = this._Response.Headers.Get(headerKey);
-            if (str != null)
+            string value = this._Response.Headers.Get(headerKey);
+            if (value != null)
             {
                 // Header values cannot carry raw line breaks, so the server encodes them as "$x$".
                 // Returns null when the header is absent, and the Has/Check methods rely on that.
-                str = str.Replace("$x$", "\n");
+                value = value.Replace("$x$", "\n");
             }
-            return str;
+            return value;
         }
         public Dictionary<string, string> GetAllHeaders()
         {
@@ -357,8 +357,8 @@ namespace LorroMex.Web
             {
                 // This reads the response body into the message. The body can be read only once,
                 // so a later ReadStringResponse gets nothing.
-                string str2 = string.Format("{0}\n{1}\n{2}\n{3}\n\n{4}", new object[] { this.GetFormatedString(formatString, parameter), errorHeader, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
-                throw new Exception(str2);
+                string message = string.Format("{0}\n{1}\n{2}\n{3}\n\n{4}", new object[] { this.GetFormatedString(formatString, parameter), errorHeader, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
+                throw new Exception(message);
             }
         }
 
@@ -367,8 +367,8 @@ namespace LorroMex.Web
             string okHeader = this.GetOkHeader();
             if (okHeader == null)
             {
-                string str2 = string.Format("Server liefert kein 'OK' zurück\n{0}\n{1}\n{2}\n\n{3}", new object[] { this.GetFormatedString(formatString, parameter), this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
-                throw new Exception(str2);
+                string message = string.Format("Server liefert kein 'OK' zurück\n{0}\n{1}\n{2}\n\n{3}", new object[] { this.GetFormatedString(formatString, parameter), this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
+                throw new Exception(message);
             }
         }
 
@@ -377,14 +377,14 @@ namespace LorroMex.Web
             string userErrorHeader = this.GetUserErrorHeader();
             if (userErrorHeader != null)
             {
-                string str = this.GetFormatedString(formatString, parameter);
+                string prefix = this.GetFormatedString(formatString, parameter);
                 // A null or empty format adds no leading line, so the message is just the header
                 // text.
-                if (str != string.Empty)
+                if (prefix != string.Empty)
                 {
-                    str = str + "\n";
+                    prefix = prefix + "\n";
                 }
-                string message = $"{str}{userErrorHeader}";
+                string message = $"{prefix}{userErrorHeader}";
                 // A distinct exception type lets callers catch user errors apart from transport
                 // and server failures.
                 throw new FmHttpUserErrorException(message);
@@ -397,8 +397,8 @@ namespace LorroMex.Web
             string header = this.GetHeader(headerKey);
             if (header == null)
             {
-                string str2 = string.Format("{0}:\n\n Server liefert kein '{1}' zurück\n{2}\n{3}\n\n{4}", new object[] { this.GetFormatedString(formatString, parameter), headerKey, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
-                throw new Exception(str2);
+                string message = string.Format("{0}:\n\n Server liefert kein '{1}' zurück\n{2}\n{3}\n\n{4}", new object[] { this.GetFormatedString(formatString, parameter), headerKey, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
+                throw new Exception(message);
             }
             return header;
         }
@@ -409,9 +409,9 @@ namespace LorroMex.Web
         /// </summary>
         public static string GetAuthorizationHeaderText(string user, string pwd)
         {
-            string str = string.Format("{0}:{1}", user, pwd);
-            byte[] characters = Encoding.UTF8.GetBytes(str.ToCharArray());
-            return string.Format("Basic {0}", Convert.ToBase64String(characters));
+            string userAndPassword = string.Format("{0}:{1}", user, pwd);
+            byte[] bytes = Encoding.UTF8.GetBytes(userAndPassword);
+            return string.Format("Basic {0}", Convert.ToBase64String(bytes));
         }
 
         private string GetFormatedString(string formatString, params object[] parameter)
