@@ -33,9 +33,9 @@ namespace LorroMex.Web
         private string lastUsedUrl = string.Empty;
 
         /// <summary>
-        /// 0x2710 = 10000 ms, so 10 seconds per read or write on the streams.
+        /// 10 seconds per read or write on the streams.
         /// </summary>
-        private int readWriteTimeout = 0x2710;
+        private int readWriteTimeout = 10000;
 
         private HttpWebRequest _Request;
 
@@ -46,9 +46,9 @@ namespace LorroMex.Web
         private IWebProxy _Proxy;
 
         /// <summary>
-        /// 0x6ddd00 = 7200000 ms, so 2 hours for GetResponse and GetRequestStream.
+        /// 2 hours for GetResponse and GetRequestStream.
         /// </summary>
-        private int timeout = 0x6ddd00;
+        private int timeout = 7200000;
 
         public FmHttpRequest()
         {
@@ -74,10 +74,9 @@ namespace LorroMex.Web
         public FmHttpRequest CreateRequest(Uri url)
         {
             this.lastUsedUrl = url.ToString();
-            WebRequest request = WebRequest.Create(url);
             // The URL must be http or https; any other scheme leaves Request null and the next
             // line throws.
-            this.Request = request as HttpWebRequest;
+            this.Request = WebRequest.Create(url) as HttpWebRequest;
             this.Request.KeepAlive = this.KeepAlive;
             this.Request.ReadWriteTimeout = this.readWriteTimeout;
             this.Request.Timeout = this.timeout;
@@ -119,11 +118,11 @@ namespace LorroMex.Web
             // ContentLength must be set before GetRequestStream, or the request is sent chunked or
             // rejected.
             this.Request.ContentLength = postData.Length;
-            this.OnStatusChanged("Daten zum Server senden", new object[0]);
+            this.OnStatusChanged("Daten zum Server senden");
             using (Stream requestStream = this.Request.GetRequestStream())
             {
                 requestStream.Write(postData, 0, postData.Length);
-                this.OnStatusChanged("Daten sind versendet", new object[0]);
+                this.OnStatusChanged("Daten sind versendet");
                 requestStream.Flush();
             }
             return this;
@@ -136,7 +135,7 @@ namespace LorroMex.Web
                 throw new Exception("Der Request wurde noch nicht initialisiert!");
             }
             fileUploadPostData.SetupRequest(this.Request);
-            this.OnStatusChanged("Datei zum Server senden", new object[0]);
+            this.OnStatusChanged("Datei zum Server senden");
             long numBytesToTransfer = fileUploadPostData.GetNumBytesToTransfer();
             long bytesTransfered = 0L;
             using (Stream requestStream = this.Request.GetRequestStream())
@@ -147,12 +146,12 @@ namespace LorroMex.Web
                     requestStream.Write(buffer, 0, buffer.Length);
                     if (!this.OnTransferProgressChanged(this, numBytesToTransfer, bytesTransfered))
                     {
-                        this.OnStatusChanged("Dateiübertragung wurde abgebrochen", new object[0]);
+                        this.OnStatusChanged("Dateiübertragung wurde abgebrochen");
                         this.Canceled = true;
                         return this;
                     }
                 }
-                this.OnStatusChanged("Dateiversand abgeschlossen", new object[0]);
+                this.OnStatusChanged("Dateiversand abgeschlossen");
                 requestStream.Flush();
             }
 
@@ -196,16 +195,15 @@ namespace LorroMex.Web
             {
                 using (var reader = new StreamReader(responseStream, Encoding.UTF8))
                 {
-                    var ret = reader.ReadToEnd();
-                    return ret;
+                    return reader.ReadToEnd();
                 }
             }
         }
 
         public void ReadFileResponse(string destFilePath)
         {
-            // 0x400 = 1024 bytes per read, so one progress event for each KiB.
-            int blockSize = 0x400;
+            // 1024 bytes per read, so one progress event for each KiB.
+            int blockSize = 1024;
             bool operationFailed = true;
             if (this.Response == null)
             {
@@ -218,7 +216,7 @@ namespace LorroMex.Web
             }
             try
             {
-                this.OnStatusChanged("Datei vom Server enpfangen", new object[0]);
+                this.OnStatusChanged("Datei vom Server enpfangen");
                 using (Stream responseStream = this.Response.GetResponseStream())
                 {
                     using (FileStream fileStream = File.Open(destFilePath, FileMode.Create, FileAccess.Write))
@@ -229,11 +227,11 @@ namespace LorroMex.Web
                         // skips the length comparison.
                         if ((contentLength > 0L) && (contentLength != bytesCopied))
                         {
-                            throw new Exception(string.Format("Übertragungsfehler bei der Datei '{0}':\nErwartete Bytes: {1}\nGelesene Bytes: {2}", new object[] { destFilePath, contentLength, bytesCopied }));
+                            throw new Exception(string.Format("Übertragungsfehler bei der Datei '{0}':\nErwartete Bytes: {1}\nGelesene Bytes: {2}", destFilePath, contentLength, bytesCopied));
                         }
                         operationFailed = false;
                         this.OnTransferCompleted(this);
-                        this.OnStatusChanged("Dateiübertragung abgeschlossen", new object[0]);
+                        this.OnStatusChanged("Dateiübertragung abgeschlossen");
                     }
                 }
             }
@@ -271,7 +269,7 @@ namespace LorroMex.Web
                 destStream.Write(buffer, 0, bytesRead);
                 if (!this.OnTransferProgressChanged(this, bytesToTransfer, bytesTransfered))
                 {
-                    this.OnStatusChanged("Dateiübertragung wurde abgebrochen", new object[0]);
+                    this.OnStatusChanged("Dateiübertragung wurde abgebrochen");
                     this.Canceled = true;
                     return bytesTransfered;
                 }
@@ -357,7 +355,7 @@ namespace LorroMex.Web
             {
                 // This reads the response body into the message. The body can be read only once,
                 // so a later ReadStringResponse gets nothing.
-                string message = string.Format("{0}\n{1}\n{2}\n{3}\n\n{4}", new object[] { this.GetFormatedString(formatString, parameter), errorHeader, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
+                string message = string.Format("{0}\n{1}\n{2}\n{3}\n\n{4}", this.GetFormatedString(formatString, parameter), errorHeader, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException());
                 throw new Exception(message);
             }
         }
@@ -367,7 +365,7 @@ namespace LorroMex.Web
             string okHeader = this.GetOkHeader();
             if (okHeader == null)
             {
-                string message = string.Format("Server liefert kein 'OK' zurück\n{0}\n{1}\n{2}\n\n{3}", new object[] { this.GetFormatedString(formatString, parameter), this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
+                string message = string.Format("Server liefert kein 'OK' zurück\n{0}\n{1}\n{2}\n\n{3}", this.GetFormatedString(formatString, parameter), this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException());
                 throw new Exception(message);
             }
         }
@@ -397,7 +395,7 @@ namespace LorroMex.Web
             string header = this.GetHeader(headerKey);
             if (header == null)
             {
-                string message = string.Format("{0}:\n\n Server liefert kein '{1}' zurück\n{2}\n{3}\n\n{4}", new object[] { this.GetFormatedString(formatString, parameter), headerKey, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException() });
+                string message = string.Format("{0}:\n\n Server liefert kein '{1}' zurück\n{2}\n{3}\n\n{4}", this.GetFormatedString(formatString, parameter), headerKey, this.GetResponseStatusString(), this.lastUsedUrl, this.ReadStringResponseSuppressException());
                 throw new Exception(message);
             }
             return header;
