@@ -74,7 +74,7 @@ namespace LorroMex.Web
 
             this.parameterBytes = BuildParameterBytes(parameters);
             this.fileHeaderBytes = BuildFileHeaderBytes(uploadFilePath, fileFormName, contentType);
-            this.footerBytes = StringToBytes(FmFileUploadData.footer);
+            this.footerBytes = StringToBytes(footer);
         }
 
         public void SetupRequest(HttpWebRequest request) {
@@ -99,7 +99,7 @@ namespace LorroMex.Web
         /// </summary>
         public long GetNumBytesToTransfer()
         {
-            FileStream fileStream = new FileStream(this.uploadFilePath, FileMode.Open, System.IO.FileAccess.Read);
+            FileStream fileStream = new FileStream(this.uploadFilePath, FileMode.Open, FileAccess.Read);
             long fileLength = fileStream.Length;
             fileStream.Dispose();
 
@@ -153,15 +153,13 @@ namespace LorroMex.Web
             sbFileHeader.Append(header);
             sbFileHeader.AppendFormat("Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n", fileFormName, Path.GetFileName(uploadFilePath));
             sbFileHeader.AppendFormat("Content-Type: {0}\r\n\r\n", contentType);
-            byte[] fileHeaderBytes = StringToBytes(sbFileHeader.ToString());
-
-            return fileHeaderBytes;
+            return StringToBytes(sbFileHeader.ToString());
         }
 
         private IEnumerable<byte[]> GetFileBytes()
         {
             // Disposed also when the caller stops early or a write throws.
-            using FileStream fileStream = new FileStream(this.uploadFilePath, FileMode.Open, System.IO.FileAccess.Read);
+            using FileStream fileStream = new FileStream(this.uploadFilePath, FileMode.Open, FileAccess.Read);
             // For a file shorter than the buffer the array is sized to the file, so an empty file
             // gets a zero-length buffer.
             byte[] readBuffer = new byte[Math.Min(BufferLength, (int)fileStream.Length)];
