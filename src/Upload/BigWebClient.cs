@@ -7,11 +7,11 @@ namespace LorroMex.Web.Upload {
     /// </summary>
     public class BigWebClient : WebClient {
         /// <summary>
-        /// Gibt jedem Request die zwei Stunden Timeout von FmHttpRequest (0x6ddd00 ms) statt der 100 s
+        /// Gibt jedem Request die zwei Stunden Timeout von FmHttpRequest (7200000 ms) statt der 100 s
         /// </summary>
         protected override WebRequest GetWebRequest(Uri address) {
             WebRequest request = base.GetWebRequest(address);
-            request.Timeout = 0x6ddd00;
+            request.Timeout = 7200000;
             return request;
         }
     }
